@@ -56,6 +56,16 @@ internal static class ElneRexAmdTuning
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     private delegate int MethodNoArgs(IntPtr self);
 
+    // The tuning service answers for one GPU at a time, so its methods take the GPU first.
+    [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+    private delegate int MethodGpu(IntPtr self, IntPtr gpu);
+
+    [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+    private delegate int MethodGpuOutByte(IntPtr self, IntPtr gpu, out byte value);
+
+    [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+    private delegate int MethodGpuOutPointer(IntPtr self, IntPtr gpu, out IntPtr value);
+
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     private delegate int MethodRelease(IntPtr self);
 
@@ -105,6 +115,13 @@ internal static class ElneRexAmdTuning
         byte value;
         // A failed query counts as false, so an unreadable support flag never enables an action.
         return Slot<MethodOutByte>(instance, slot)(instance, out value) == AdlxOk && value != 0;
+    }
+
+    private static bool Flag(IntPtr instance, int slot, IntPtr gpu)
+    {
+        byte value;
+        // The same rule as above, for a tuning-service flag of the given GPU.
+        return Slot<MethodGpuOutByte>(instance, slot)(instance, gpu, out value) == AdlxOk && value != 0;
     }
 
     private static string Text(IntPtr instance, int slot)
@@ -261,7 +278,7 @@ internal static class ElneRexAmdTuning
         IntPtr services = IntPtr.Zero;
         try
         {
-            Require(Slot<MethodOutPointer>(tuning, 13)(tuning, out services), "AMD preset tuning discovery");
+            Require(Slot<MethodGpuOutPointer>(tuning, 13)(tuning, gpu, out services), "AMD preset tuning discovery");
             return Query(services, "IADLXGPUPresetTuning");
         }
         finally
@@ -295,7 +312,7 @@ internal static class ElneRexAmdTuning
             List<string> rows = new List<string>();
             foreach (Gpu gpu in gpus)
             {
-                bool presetInterface = gpu.Discrete && Flag(tuning, 7);
+                bool presetInterface = gpu.Discrete && Flag(tuning, 7, gpu.Pointer);
                 bool turbo = false, rage = false, factory = false;
                 IntPtr preset = IntPtr.Zero;
                 try
@@ -305,7 +322,7 @@ internal static class ElneRexAmdTuning
                         preset = GetPreset(tuning, gpu.Pointer);
                         turbo = Flag(preset, 6);
                         rage = Flag(preset, 7);
-                        factory = Flag(tuning, 4);
+                        factory = Flag(tuning, 4, gpu.Pointer);
                     }
                 }
                 catch
@@ -377,11 +394,11 @@ internal static class ElneRexAmdTuning
 
             if (action == "reset")
             {
-                Require(Slot<MethodNoArgs>(tuning, 5)(tuning), "AMD factory reset");
+                Require(Slot<MethodGpu>(tuning, 5)(tuning, selected.Pointer), "AMD factory reset");
             }
             else
             {
-                if (!Flag(tuning, 7))
+                if (!Flag(tuning, 7, selected.Pointer))
                 {
                     throw new InvalidOperationException("The AMD driver does not support tuning presets for this GPU.");
                 }

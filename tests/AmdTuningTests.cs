@@ -16,9 +16,14 @@ public sealed class AmdTuningTests : IDisposable
         File.Delete(stateFile);
     }
 
-    private void WriteState(string presets)
+    // Two discrete GPUs with different tuning state, so a call that reaches the wrong GPU or
+    // none shows in the answer or in the file.
+    private string WriteState(string presets)
     {
-        File.WriteAllText(stateFile, "gpu 2 Radeon Test\ngpu 1 Radeon Graphics\npresets " + presets + "\nturbo 1\nrage 0\napplied none\n");
+        string state = "gpu 2 Radeon Test\npresets " + presets + "\nturbo 1\nrage 0\napplied none\ngpu 1 Radeon Graphics\n"
+            + "gpu 2 Radeon Second\npresets " + presets + "\nturbo 0\nrage 1\napplied rage\n";
+        File.WriteAllText(stateFile, state);
+        return state;
     }
 
     private int Run(out string output, params string[] args)
@@ -42,10 +47,11 @@ public sealed class AmdTuningTests : IDisposable
         }
     }
 
-    private static string Gpus(bool turbo, bool factory)
+    private static string Gpus(bool presets, bool factory)
     {
-        return "\"gpus\":[{\"index\":0,\"name\":\"Radeon Test\",\"discrete\":true,\"turbo\":" + (turbo ? "true" : "false") + ",\"rage\":false,\"atFactory\":" + (factory ? "true" : "false") + "},"
-            + "{\"index\":1,\"name\":\"Radeon Graphics\",\"discrete\":false,\"turbo\":false,\"rage\":false,\"atFactory\":false}]";
+        return "\"gpus\":[{\"index\":0,\"name\":\"Radeon Test\",\"discrete\":true,\"turbo\":" + (presets ? "true" : "false") + ",\"rage\":false,\"atFactory\":" + (factory ? "true" : "false") + "},"
+            + "{\"index\":1,\"name\":\"Radeon Graphics\",\"discrete\":false,\"turbo\":false,\"rage\":false,\"atFactory\":false},"
+            + "{\"index\":2,\"name\":\"Radeon Second\",\"discrete\":true,\"turbo\":false,\"rage\":" + (presets ? "true" : "false") + ",\"atFactory\":false}]";
     }
 
     [Theory]
@@ -86,11 +92,14 @@ public sealed class AmdTuningTests : IDisposable
         Assert.Equal(0, Run(out output, "apply", "turbo", "0", Confirm));
         Assert.Equal("{\"ok\":true,\"action\":\"turbo\",\"gpu\":\"Radeon Test\",\"message\":\"AMD turbo preset was applied by the driver.\"}", output);
         Assert.Contains("applied turbo", File.ReadAllText(stateFile));
+        Assert.Contains("applied rage", File.ReadAllText(stateFile));
         Run(out output, "status");
         Assert.Contains(Gpus(true, false), output);
 
         Assert.Equal(0, Run(out output, "apply", "reset", "0", Confirm));
         Assert.Equal("{\"ok\":true,\"action\":\"reset\",\"gpu\":\"Radeon Test\",\"message\":\"AMD tuning was reset to the driver factory defaults.\"}", output);
+        Assert.DoesNotContain("applied turbo", File.ReadAllText(stateFile));
+        Assert.Contains("applied rage", File.ReadAllText(stateFile));
         Run(out output, "status");
         Assert.Contains(Gpus(true, true), output);
     }
@@ -102,11 +111,11 @@ public sealed class AmdTuningTests : IDisposable
     [InlineData("The AMD driver does not support tuning presets for this GPU.", "0", "turbo", "0")]
     public void DriverRefusalsLeaveTheTuningAsItWas(string message, string presets, string action, string gpuIndex)
     {
-        WriteState(presets);
+        string state = WriteState(presets);
         string output;
         Assert.Equal(1, Run(out output, "apply", action, gpuIndex, Confirm));
         Assert.Equal("{\"ok\":false,\"message\":\"" + message + "\"}", output);
-        Assert.Contains("applied none", File.ReadAllText(stateFile));
+        Assert.Equal(state, File.ReadAllText(stateFile));
     }
 
     [Fact]
