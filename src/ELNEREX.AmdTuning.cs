@@ -99,7 +99,7 @@ internal static class ElneRexAmdTuning
         {
             throw new InvalidOperationException("AMD driver does not expose the requested tuning operation.");
         }
-        return (T)(object)Marshal.GetDelegateForFunctionPointer(method, typeof(T));
+        return Marshal.GetDelegateForFunctionPointer<T>(method);
     }
 
     private static void Require(int result, string operation)
@@ -164,7 +164,7 @@ internal static class ElneRexAmdTuning
         {
             return null;
         }
-        return (T)(object)Marshal.GetDelegateForFunctionPointer(address, typeof(T));
+        return Marshal.GetDelegateForFunctionPointer<T>(address);
     }
 
     private static void Initialize()
